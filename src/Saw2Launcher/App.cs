@@ -1,0 +1,3 @@
+namespace Saw2Launcher;
+public partial class App : System.Windows.Application {
+}
