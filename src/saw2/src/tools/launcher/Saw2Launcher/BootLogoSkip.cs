@@ -10,10 +10,8 @@ public static class BootLogoSkip
 {
     public static void Restore(string gameDataRoot)
     {
-        var dir = Path.Combine(gameDataRoot, "SAW2GAME", "Movies");
-        if (!Directory.Exists(dir))
-            dir = Path.Combine(gameDataRoot, "Saw2Game", "Movies");
-        if (!Directory.Exists(dir))
+        var dir = MovieSubtitleFix.FindMoviesDir(gameDataRoot);
+        if (dir is null)
             return;
 
         foreach (var bak in Directory.GetFiles(dir, "*.bik.bak"))

@@ -18,10 +18,8 @@ public static class MovieSubtitleFix
 
     public static void EnsureLanguageSubtitleLinks(string gameDataRoot)
     {
-        var dir = Path.Combine(gameDataRoot, "SAW2GAME", "Movies");
-        if (!Directory.Exists(dir))
-            dir = Path.Combine(gameDataRoot, "Saw2Game", "Movies");
-        if (!Directory.Exists(dir))
+        var dir = FindMoviesDir(gameDataRoot);
+        if (dir is null)
             return;
 
         string[] files;
@@ -47,6 +45,15 @@ public static class MovieSubtitleFix
                 }
             }
         }
+    }
+
+    /// <summary>The game's Movies folder (<c>SAW2GAME/Movies</c>, else <c>Saw2Game/Movies</c>), or null.</summary>
+    internal static string? FindMoviesDir(string gameDataRoot)
+    {
+        var dir = Path.Combine(gameDataRoot, "SAW2GAME", "Movies");
+        if (!Directory.Exists(dir))
+            dir = Path.Combine(gameDataRoot, "Saw2Game", "Movies");
+        return Directory.Exists(dir) ? dir : null;
     }
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
