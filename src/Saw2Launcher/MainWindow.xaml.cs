@@ -724,7 +724,9 @@ public partial class MainWindow : Window
         if (!_uiReady) return;
         if (CmbLanguage.SelectedItem is not DetectedLanguage sel) return;
         _settings.UserLanguage = sel.Id;
+        var installTo = TxtInstallTo.Text;
         ApplyLocaleFromSettings();
+        TxtInstallTo.Text = installTo;
         _settings.Save();
     }
 
