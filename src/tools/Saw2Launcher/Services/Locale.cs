@@ -5,15 +5,15 @@ namespace Saw2Launcher.Services;
 public sealed class LauncherLocale
 {
     public string Code { get; }
-    private readonly Dictionary<string, string> _t;
+    private readonly Dictionary<string, string> _strings;
 
-    private LauncherLocale(string code, Dictionary<string, string> t)
+    private LauncherLocale(string code, Dictionary<string, string> strings)
     {
         Code = code;
-        _t = t;
+        _strings = strings;
     }
 
-    public string this[string key] => _t.TryGetValue(key, out var v) ? v : En._t.GetValueOrDefault(key, key);
+    public string this[string key] => _strings.TryGetValue(key, out var v) ? v : En._strings.GetValueOrDefault(key, key);
 
     public string Fmt(string key, params object[] args) => string.Format(this[key], args);
 
