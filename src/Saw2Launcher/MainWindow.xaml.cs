@@ -167,67 +167,67 @@ public partial class MainWindow : Window
             _listeningCvar = null;
     }
 
-    private void KeybindBox_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void KeybindBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (sender is not TextBox { Tag: string cvar } box)
             return;
         if (_listeningCvar != cvar)
             return;
 
-        var key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
         e.Handled = true;
 
-        if (key == System.Windows.Input.Key.Escape)
+        if (key == Key.Escape)
         {
             box.Text = _listeningPrev;
             _listeningCvar = null;
-            System.Windows.Input.Keyboard.ClearFocus();
+            Keyboard.ClearFocus();
             return;
         }
 
-        if (key is System.Windows.Input.Key.Tab
-            or System.Windows.Input.Key.LWin or System.Windows.Input.Key.RWin
-            or System.Windows.Input.Key.LeftShift or System.Windows.Input.Key.RightShift
-            or System.Windows.Input.Key.LeftCtrl or System.Windows.Input.Key.RightCtrl
-            or System.Windows.Input.Key.LeftAlt or System.Windows.Input.Key.RightAlt)
+        if (key is Key.Tab
+            or Key.LWin or Key.RWin
+            or Key.LeftShift or Key.RightShift
+            or Key.LeftCtrl or Key.RightCtrl
+            or Key.LeftAlt or Key.RightAlt)
         {
             return;
         }
 
         box.Text = FormatCaptureKey(key);
         _listeningCvar = null;
-        System.Windows.Input.Keyboard.ClearFocus();
+        Keyboard.ClearFocus();
     }
 
-    private static string FormatCaptureKey(System.Windows.Input.Key key) => key switch
+    private static string FormatCaptureKey(Key key) => key switch
     {
-        System.Windows.Input.Key.Space => "Space",
-        System.Windows.Input.Key.Return => "Enter",
-        System.Windows.Input.Key.Escape => "Escape",
-        System.Windows.Input.Key.Back => "Backspace",
-        System.Windows.Input.Key.Delete => "Delete",
-        System.Windows.Input.Key.Left => "Left",
-        System.Windows.Input.Key.Right => "Right",
-        System.Windows.Input.Key.Up => "Up",
-        System.Windows.Input.Key.Down => "Down",
-        System.Windows.Input.Key.LeftCtrl => "LeftCtrl",
-        System.Windows.Input.Key.RightCtrl => "RightCtrl",
-        System.Windows.Input.Key.OemSemicolon => "Semicolon",
-        System.Windows.Input.Key.OemQuotes => "Quote",
-        System.Windows.Input.Key.OemComma => "Comma",
-        System.Windows.Input.Key.OemPeriod => "Period",
-        System.Windows.Input.Key.OemMinus => "Minus",
-        System.Windows.Input.Key.OemPlus => "Plus",
-        System.Windows.Input.Key.D0 => "0",
-        System.Windows.Input.Key.D1 => "1",
-        System.Windows.Input.Key.D2 => "2",
-        System.Windows.Input.Key.D3 => "3",
-        System.Windows.Input.Key.D4 => "4",
-        System.Windows.Input.Key.D5 => "5",
-        System.Windows.Input.Key.D6 => "6",
-        System.Windows.Input.Key.D7 => "7",
-        System.Windows.Input.Key.D8 => "8",
-        System.Windows.Input.Key.D9 => "9",
+        Key.Space => "Space",
+        Key.Return => "Enter",
+        Key.Escape => "Escape",
+        Key.Back => "Backspace",
+        Key.Delete => "Delete",
+        Key.Left => "Left",
+        Key.Right => "Right",
+        Key.Up => "Up",
+        Key.Down => "Down",
+        Key.LeftCtrl => "LeftCtrl",
+        Key.RightCtrl => "RightCtrl",
+        Key.OemSemicolon => "Semicolon",
+        Key.OemQuotes => "Quote",
+        Key.OemComma => "Comma",
+        Key.OemPeriod => "Period",
+        Key.OemMinus => "Minus",
+        Key.OemPlus => "Plus",
+        Key.D0 => "0",
+        Key.D1 => "1",
+        Key.D2 => "2",
+        Key.D3 => "3",
+        Key.D4 => "4",
+        Key.D5 => "5",
+        Key.D6 => "6",
+        Key.D7 => "7",
+        Key.D8 => "8",
+        Key.D9 => "9",
         _ => key.ToString()
     };
 
@@ -1071,7 +1071,7 @@ public partial class MainWindow : Window
         SyncHomeFromVideo();
     }
 
-    private static void SelectCombo(System.Windows.Controls.ComboBox box, string value, bool fallbackFirst = true)
+    private static void SelectCombo(ComboBox box, string value, bool fallbackFirst = true)
     {
         foreach (var item in box.Items)
         {
@@ -1095,7 +1095,7 @@ public partial class MainWindow : Window
             box.SelectedIndex = 0;
     }
 
-    private static string ComboValue(System.Windows.Controls.ComboBox box)
+    private static string ComboValue(ComboBox box)
     {
         return box.SelectedItem switch
         {
