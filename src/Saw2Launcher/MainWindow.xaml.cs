@@ -684,8 +684,7 @@ public partial class MainWindow : Window
     private void QualityPreset_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (!_uiReady) return;
-        var preset = ComboValue(CmbQualityPreset);
-        _settings.ApplyQualityPreset(preset);
+        _settings.ApplyQualityPreset(ComboValue(CmbQualityPreset));
         _uiReady = false;
         try
         {
@@ -867,8 +866,7 @@ public partial class MainWindow : Window
         {
             if (p.Fraction >= 0)
                 InstallProgress.Value = p.Fraction;
-            var phaseKey = "setup.phase." + p.Phase;
-            var phaseText = _l[phaseKey];
+            var phaseText = _l["setup.phase." + p.Phase];
             TxtInstallStatus.Text = string.IsNullOrWhiteSpace(p.Detail) ? phaseText : $"{phaseText} {p.Detail}";
         });
         try

@@ -268,7 +268,7 @@ public sealed class LauncherSettings
         args.Add("--use_fuzzy_alpha_epsilon");
         if (isVulkan)
         {
-            args.Add($"--render_target_path_vulkan=fsi");
+            args.Add("--render_target_path_vulkan=fsi");
             // Vulkan build filters async_shader_compilation off anyway; match ReXGlue defaults
             // so the swapchain path stays on the Xbox-accurate FSI RT + present pipeline.
             args.Add("--no-async_shader_compilation");
